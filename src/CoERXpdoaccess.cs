@@ -11,11 +11,18 @@ namespace ESIGenerator {
         NOMOREMEMORY = 7,
         INVALIDSIZE = 8
     }
+    public enum SlaveState : byte {
+        INIT = 1,
+        PRE_OP = 2,
+        BOOT = 3,
+        SAFE_OP = 4,
+        OP = 8
+    }
     /// <summary>
     /// Values are the mailbox header type codes and must stay numerically fixed.
     /// </summary>
     public enum MbxType : int {
-        ERR = 0,
+        ERROR = 0,
         EOE = 2,
         COE = 3,
         FOE = 4,

@@ -8,7 +8,7 @@ namespace ESIGenerator
 
     public class EtherCATcom
     {
-        private SharpPcap.ICaptureDevice Device;
+        private SharpPcap.ILiveDevice Device;
 
         public ushort MBxAddrIn;
 
@@ -305,8 +305,8 @@ namespace ESIGenerator
         }
 
         /// <summary>
-        /// Sends one datagram and collects received frames until GetNextPacket returns null (2 ms
-        /// read timeout) or 10 seconds pass. The result is taken from the last frame that parsed as
+        /// Sends one datagram and collects received frames until GetNextPacket reads no packet
+        /// (read timeout) or 10 seconds pass. The result is taken from the last frame that parsed as
         /// EtherCAT. If none parsed, it falls back to the sent frame and its working counter of 0.
         /// It returns null if sending fails.
         /// </summary>
@@ -315,6 +315,7 @@ namespace ESIGenerator
             byte[] EctTransFrame;
             DateTime start = DateTime.Now;
             RawCapture rc = null;
+            PacketCapture pc;
 
             EctTransFrame = frame.EthernetFrame();
 
@@ -338,9 +339,9 @@ namespace ESIGenerator
 
             // Frames that are not EtherCAT, or that cannot be parsed, are skipped and do not
             // replace the last good frame.
-            while ((DateTime.Now - start < TimeSpan.FromSeconds(10)) && ((rc = Device.GetNextPacket()) != null))
+            while ((DateTime.Now - start < TimeSpan.FromSeconds(10)) && (Device.GetNextPacket(out pc) == GetPacketStatus.PacketRead))
             {
-
+                rc = pc.GetPacket();
                 byte[] tempData = (rc.Data);
 
                 //Check to make sure it is not our own package
@@ -979,14 +980,14 @@ namespace ESIGenerator
             return NetworkNames;
         }
 
-        public static ICaptureDevice GetAndOpenDevice(int index)
+        public static ILiveDevice GetAndOpenDevice(int index)
         {
             CaptureDeviceList NetworkDevices = CaptureDeviceList.Instance;
             // With a 2 ms read timeout, GetNextPacket returns soon when the line is quiet. This is
             // what ends the receive loop in sendReceiveEctFrame.
             int readTimeoutMilliseconds = 2;
-            ICaptureDevice rD = NetworkDevices[index];
-            rD.Open(DeviceMode.Promiscuous, readTimeoutMilliseconds);
+            ILiveDevice rD = NetworkDevices[index];
+            rD.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
             return rD;
         }
 
