@@ -791,9 +791,8 @@ namespace ESIGenerator
                     XElement tempInitEle = new XElement("InitCmd");
                     XElement tempTransEle = new XElement("Transition", cmd.transition);
                     tempInitEle.Add(tempTransEle);
-                    // cmd.index is stored without the "#x" prefix, which GetCoeInitCmdList reads
-                    // back along with the Index value, so the prefix would pile up over a round
-                    // trip.
+                    // cmd.index is stored without the "#x" prefix, which GetCoeInitCmdList strips
+                    // when it reads the file.
                     XElement tempIdxEle = new XElement("Index", "#x" + cmd.index);
                     tempInitEle.Add(tempIdxEle);
                     XElement tempSubIdxEle = new XElement("SubIndex",cmd.subIndex);
@@ -1382,7 +1381,7 @@ namespace ESIGenerator
                 try
                 {
                     transition = current.Element("Transition").Value;                                        
-                    index = current.Element("Index").Value;
+                    index = current.Element("Index").Value.Replace("#x", "");
                     subIndex = current.Element("SubIndex").Value;
                     data = current.Element("Data").Value;
                 }
