@@ -8,7 +8,7 @@ if ! ldconfig -p | grep -q 'libpcap\.so\.0\.8'; then
     apt-get install -y libpcap0.8
 fi
 log=$(mktemp)
-stubs/slave.sh >"$log" 2>&1 &
+stubs/slave.sh 2 >"$log" 2>&1 &
 slave=$!
 trap 'kill $slave 2>/dev/null; rm -f "$log"' EXIT
 for i in $(seq 300); do

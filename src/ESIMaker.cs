@@ -198,7 +198,7 @@ namespace ESIGenerator
             }
             // The slave must be in PRE-OP before anything else, because the mailbox and SDO info
             // services used below need the mailbox to be active.
-            this.ETCC.TransitSlaveState(0, (byte) SlaveState.PRE_OP);
+            this.ETCC.TransitSlaveState(Slave, (byte) SlaveState.PRE_OP);
 
             this.OnProgressUpdate(6, "Collecting Mailbox data");
             byte[] preOperationalMailbox = this.GetMailboxData(Slave);
@@ -579,11 +579,11 @@ namespace ESIGenerator
                 this.OnProgressUpdate(90, "Collecting PDO mappings in object 0x" + string.Format("{0:X4}", pdoMappings.Key) + ":" + mapPosition.ToString());
                 SubObjectDescription od = this.ETCC.GetEntryDescription(slave, mapIndex, mapSubIndex);
                 string baseDataType = this.DataTypeData.getBaseDataTypeName(od.Type);
-                if (pdoMappings.Key >= 0x1600 && pdoMappings.Key < 0x1700)
+                if (pdoMappings.Key >= 0x1600 && pdoMappings.Key < 0x1800)
                 {
                     this.ESIDataFile.AddRxPdoEntry(pdoEntryBytes, od.Name, baseDataType);
                 }
-                else if (pdoMappings.Key >= 0x1A00 && pdoMappings.Key < 0x1B00)
+                else if (pdoMappings.Key >= 0x1A00 && pdoMappings.Key < 0x1C00)
                 {
                     this.ESIDataFile.AddTxPdoEntry(pdoEntryBytes, od.Name, baseDataType);
                 }
@@ -677,7 +677,7 @@ namespace ESIGenerator
             UInt16[] rl = new UInt16[0];
             try
             {
-                ro = this.ETCC.GetODList(0, 1); //slave, List type
+                ro = this.ETCC.GetODList(slave, 1); //slave, List type
             }
             catch (EtherCATmbxException me)
             {

@@ -62,8 +62,7 @@ namespace ESIGenerator
         public void InitSlave(ushort slave)
         {
             ushort SM_TYP_EEPROM_Adress = 0x0040;
-            // This always addresses position 0 for the reset, whatever the slave argument is.
-            if (!TransitSlaveState(0,0x01))             // Reset slave
+            if (!TransitSlaveState(slave,0x01))             // Reset slave
             {
                 throw new Exception("ERROR, Could not Reset Slave");
             }
@@ -250,8 +249,9 @@ namespace ESIGenerator
             ResultObject ret;
             byte[] Edata;
 
-            byte[] adr = BitConverter.GetBytes(adress);
-            APWR(slave, 0x503, adr);
+            // The word address goes to 0x504, low byte first; APWR reverses the bytes it is given.
+            byte[] adr = { (byte)(adress >> 8), (byte)adress };
+            APWR(slave, 0x504, adr);
 
             Edata = new byte[1];
 
@@ -317,8 +317,6 @@ namespace ESIGenerator
             RawCapture rc = null;
             PacketCapture pc;
 
-            EctTransFrame = frame.EthernetFrame();
-
             String sData = "";
             ResultObject retO = new ResultObject();
 
@@ -326,6 +324,8 @@ namespace ESIGenerator
             byte[] dest = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
             Array.Copy(source, frame.SourceMac, 6);
             Array.Copy(dest, frame.DestMac, 6);
+
+            EctTransFrame = frame.EthernetFrame();
 
             try
             {
@@ -465,11 +465,17 @@ namespace ESIGenerator
             Array.Copy(frame, 0, dataIn, 0, frame.Length);
             Array.Reverse(dataIn);
             ushort wc = 0;
-            // This retries until exactly one device accepts the write, with no limit on the number
-            // of retries.
+            DateTime start = DateTime.Now;
+            // This retries until exactly one device accepts the write, for up to 10 seconds. Each try
+            // sends a copy, since APWR reverses the array it is given.
             while (wc != 1)
             {
-                wc = APWR(slave, MBxAddrIn, dataIn).Wc;
+                if (DateTime.Now - start > TimeSpan.FromSeconds(10))
+                {
+                    throw new Exception("Timeout when writing mailbox");
+                }
+                ResultObject result = APWR(slave, MBxAddrIn, (byte[])dataIn.Clone());
+                wc = result == null ? (ushort)0 : result.Wc;
             }
         }
 

@@ -12,4 +12,4 @@ for link in ecm0 ecs0; do
     ip link set $link up
 done
 dotnet build "$here/EtherCATSlave" -c Release -v q -nologo >&2
-exec dotnet "$here/EtherCATSlave/bin/Release/net10.0/EtherCATSlave.dll" ecs0
+exec dotnet "$here/EtherCATSlave/bin/Release/net10.0/EtherCATSlave.dll" ecs0 "$@"

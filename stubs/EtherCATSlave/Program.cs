@@ -18,7 +18,12 @@ namespace EtherCATSlave
                 return 1;
             }
             device.Open(DeviceModes.Promiscuous | DeviceModes.MaxResponsiveness, 1);
-            Slave slave = new Slave();
+            // An optional second argument puts that many slaves in a line (one by default).
+            Slave[] line = new Slave[args.Length > 1 ? int.Parse(args[1]) : 1];
+            for (int i = 0; i < line.Length; i++)
+            {
+                line[i] = new Slave();
+            }
             Console.WriteLine("EtherCAT slave stand-in listening on {0}", name);
             while (true)
             {
@@ -26,11 +31,18 @@ namespace EtherCATSlave
                 {
                     continue;
                 }
-                byte[] reply = slave.Answer(capture.GetPacket().Data);
-                if (reply != null)
+                byte[] frame = capture.GetPacket().Data;
+                if (!Slave.FromMaster(frame))
                 {
-                    device.SendPacket(reply);
+                    continue;
                 }
+                byte[] reply = (byte[])frame.Clone();
+                reply[6] |= 0x02;
+                foreach (Slave slave in line)
+                {
+                    slave.Pass(reply);
+                }
+                device.SendPacket(reply);
             }
         }
     }

@@ -19,6 +19,7 @@ namespace EtherCATSlave
         private readonly byte[] sii = BuildSii();
         private readonly Queue<byte[]> replies = new Queue<byte[]>();
         private readonly ObjectDictionary dictionary = new ObjectDictionary();
+        private bool mailboxFull;
 
         public Slave()
         {
@@ -26,24 +27,35 @@ namespace EtherCATSlave
         }
 
         /// <summary>
-        /// Returns the frame to send back for an EtherCAT frame from a master, or null.
+        /// Tells whether a frame is an EtherCAT frame on its way from a master (not yet returned).
         /// </summary>
-        public byte[] Answer(byte[] frame)
+        public static bool FromMaster(byte[] frame)
         {
-            if (frame.Length < 28 || frame[12] != 0x88 || frame[13] != 0xA4 || (frame[6] & 0x02) != 0)
-            {
-                return null;
-            }
-            byte[] reply = (byte[])frame.Clone();
-            reply[6] |= 0x02;
+            return frame.Length >= 28 && frame[12] == 0x88 && frame[13] == 0xA4 && (frame[6] & 0x02) == 0;
+        }
+
+        /// <summary>
+        /// Processes the frame in place as it passes this slave. A position-addressed datagram is
+        /// this slave's when its address is 0, and every slave on the line adds one to it.
+        /// </summary>
+        public void Pass(byte[] reply)
+        {
             byte cmd = reply[16];
             ushort adp = BitConverter.ToUInt16(reply, 18);
             ushort ado = BitConverter.ToUInt16(reply, 20);
             int length = BitConverter.ToUInt16(reply, 22) & 0x07FF;
             int wkc = 26 + length;
-            if (wkc + 2 > reply.Length || ado + length > memory.Length || adp != 0)
+            // A request written to the mailbox is taken out of it after the next datagram.
+            bool busy = mailboxFull;
+            mailboxFull = false;
+            if (wkc + 2 > reply.Length)
             {
-                return reply;
+                return;
+            }
+            BitConverter.GetBytes((ushort)(adp + 1)).CopyTo(reply, 18);
+            if (ado + length > memory.Length || adp != 0)
+            {
+                return;
             }
             if (cmd == 1)
             {
@@ -51,7 +63,7 @@ namespace EtherCATSlave
                 {
                     if (replies.Count == 0)
                     {
-                        return reply;
+                        return;
                     }
                     byte[] mailbox = replies.Dequeue();
                     Array.Clear(reply, 26, length);
@@ -65,11 +77,15 @@ namespace EtherCATSlave
             }
             else if (cmd == 2)
             {
+                if (ado == MailboxOut && busy)
+                {
+                    return; // the mailbox is still full: the write is refused
+                }
+                mailboxFull = ado == MailboxOut;
                 Array.Copy(reply, 26, memory, ado, length);
                 reply[wkc]++;
                 Written(ado, length, reply);
             }
-            return reply;
         }
 
         private void Written(ushort ado, int length, byte[] frame)
@@ -130,13 +146,14 @@ namespace EtherCATSlave
             foreach (int w in new[] { MailboxOut, MailboxSize, MailboxIn, MailboxSize }) Word(w);
             Word(0x000C); // mailbox protocols: CoE and FoE
             while (sii.Count < 0x3E * 2) Word(0);
-            Word(1); // size: 2 Kbit
+            Word(7); // size: 8 Kbit
             Word(1); // version
 
             byte[] name = System.Text.Encoding.ASCII.GetBytes("Stand-in Slave");
             List<byte> strings = new List<byte> { 1, (byte)name.Length };
             strings.AddRange(name);
             Category(0x000A, strings.ToArray());
+            Category(0x0800, new byte[512]); // vendor specific: puts the categories below past word 255
             byte[] general = new byte[32];
             general[3] = 1; // name string
             general[5] = 0x0F; // CoE: enabled, SDO information, PDO assign, PDO configuration
@@ -157,7 +174,7 @@ namespace EtherCATSlave
             SyncManager(0x1180, 5, 0x20, 4);
             Category(0x0029, sm.ToArray());
             Word(0xFFFF);
-            while (sii.Count < 256) sii.Add(0xFF);
+            while (sii.Count < 1024) sii.Add(0xFF);
             return sii.ToArray();
         }
     }

@@ -1,20 +1,21 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
 namespace ESIGenerator.Tests
 {
-    // These run against the stand-in slave on ecm0 that ./test.sh starts; each generation takes
-    // minutes, so they share one collection and never run at once.
+    // These run against the two stand-in slaves in a line on ecm0 that ./test.sh starts; each
+    // generation takes minutes, so they share one collection and never run at once.
     [Collection("Slave")]
     public class GenerationTests
     {
         private static int Interface => ESIMaker.GetNetworkNames().IndexOf("ecm0");
 
         // Runs a generation the way Program does, and returns the written file and the progress.
-        private static (XElement root, int progress) Generate(string template)
+        private static (XElement root, int progress) Generate(string template, ushort slave = 0)
         {
             string output = Path.GetTempFileName();
             int progress = 0;
@@ -24,6 +25,7 @@ namespace ESIGenerator.Tests
                 maker.loadEsiFile(template, false);
             }
             maker.DeviceIndex = Interface;
+            maker.Slave = slave;
             maker.FileName = output;
             maker.OnProgressUpdate += (value, status) => progress = Math.Max(progress, value);
             maker.CollectESIData(false);
@@ -87,7 +89,7 @@ namespace ESIGenerator.Tests
             Assert.NotNull(mailbox.Element("FoE"));
             Assert.Null(mailbox.Element("EoE"));
             XElement eeprom = device.Element("Eeprom");
-            Assert.Equal("256", eeprom.Element("ByteSize").Value);
+            Assert.Equal("1024", eeprom.Element("ByteSize").Value);
             Assert.Equal("050C000E00000000000000000000", eeprom.Element("ConfigData").Value);
             Assert.Equal("0010800080108000", eeprom.Element("BootStrap").Value);
         }
@@ -124,13 +126,53 @@ namespace ESIGenerator.Tests
         }
 
         [Fact]
-        public void MailboxErrorReplyThrowsWithItsDetail()
+        public void GeneratesFromTheSecondSlaveOnTheLine()
+        {
+            // Position addressing reaches the second slave with 0xFFFF.
+            XElement device = Generate(null, 0xFFFF).root.Descendants("Device").Single();
+            Assert.Equal(30, device.Descendants("Object").Count());
+        }
+
+        private static EtherCATcom Mailbox()
         {
             EtherCATcom com = new EtherCATcom(Interface);
             com.MBxAddrIn = 0x1000;
             com.MBxSizeIn = 64;
             com.MBxAddrOut = 0x1080;
             com.MBxSizeOut = 64;
+            return com;
+        }
+
+        private static MBHeaderFrame Upload(ushort subIndex) =>
+            new MBHeaderFrame(0, 0x3, 1, new CoEHeaderFrame(0x2, new SDOUploadFrame(0, 0x1018, subIndex)));
+
+        [Fact]
+        public async Task MailboxWriteRetriesWhileFullAndGivesUpWithoutASlave()
+        {
+            EtherCATcom com = Mailbox();
+            try
+            {
+                // The stand-in refuses a write while the request before it is still in the mailbox.
+                com.SendMailbox(0, Upload(1));
+                com.SendMailbox(0, Upload(2));
+                com.ReceiveMailbox(0, MbxType.COE);
+                Assert.Equal(0x12345u, BitConverter.ToUInt32(com.ReceiveMailbox(0, MbxType.COE).Data, 12));
+
+                // There is no third slave on the line.
+                Task write = Task.Run(() => com.SendMailbox(0xFFFE, Upload(1)));
+                Assert.Same(write, await Task.WhenAny(write, Task.Delay(TimeSpan.FromSeconds(30))));
+                Assert.Equal("Timeout when writing mailbox", write.Exception.InnerException.Message);
+            }
+            finally
+            {
+                com.CloseDevice();
+            }
+        }
+
+        [Fact]
+        public void MailboxErrorReplyThrowsWithItsDetail()
+        {
+            EtherCATcom com = Mailbox();
             try
             {
                 com.SendMailbox(0, new MBHeaderFrame(0, (ushort)MbxType.FOE, 1, new CoEHeaderFrame(0, new SDOFrame(1, 1))));
