@@ -53,15 +53,15 @@ namespace ESIGenerator
                     {
                         // Element count is the length divided by the element size, e.g. len 64 for
                         // code 11 (16 bits) gives 4 and "ARRAY [0..3] OF UINT".
-                        ushort Index = (ushort)(len / BaseDataTypeList[i].BitSize);
+                        ushort elementCount = (ushort)(len / BaseDataTypeList[i].BitSize);
                         DataType newType = new DataType();
                         newType.BitSize = len;
                         newType.Type = BaseDataTypeList[i].Type;
                         // {0} takes the element count and {1} the highest index, so STRING(n) and
                         // ARRAY [0..n-1] share one format call.
-                        newType.Name = string.Format(BaseDataTypeList[i].Name, Index, Index - 1);
+                        newType.Name = string.Format(BaseDataTypeList[i].Name, elementCount, elementCount - 1);
                         newType.LBound = 0;
-                        newType.Elements = Index;
+                        newType.Elements = elementCount;
                         // Type 9 gets no base type here.
                         if (type == 10)
                         {                            

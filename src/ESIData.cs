@@ -606,9 +606,9 @@ namespace ESIGenerator
         {
             // Each call appends a new RxPdo to Device and makes it current. Earlier RxPdos stay in
             // place, so call removePdoMappings first when rebuilding the mappings.
-            XElement ste = this.getElem("Device", new string[] { "Descriptions", "Devices" });
+            XElement device = this.getElem("Device", new string[] { "Descriptions", "Devices" });
             RxPdo = new XElement("RxPdo");
-            ste.Add(RxPdo);
+            device.Add(RxPdo);
             if (sm)
             {
                 // The Sm attribute is set only when sm is true. Rx uses sync manager 2 and Tx uses
@@ -641,9 +641,9 @@ namespace ESIGenerator
                              bool sm,
                              List<UInt16> excludedPdos)
         {
-            XElement ste = this.getElem("Device", new string[] { "Descriptions", "Devices" });
+            XElement device = this.getElem("Device", new string[] { "Descriptions", "Devices" });
             TxPdo = new XElement("TxPdo");
-            ste.Add(TxPdo);
+            device.Add(TxPdo);
             if (sm)
             {
                 TxPdo.Add(new XAttribute("Sm", "3"));

@@ -280,15 +280,15 @@ namespace ESIGenerator
         {
             // Only sub-items with a TypeNumber other than 0 are kept. A type number of 0 marks
             // padding entries.
-            var removeEntries = theDataType.SubItems.Where(item => item.TypeNumber != 0).ToList();
+            var keptEntries = theDataType.SubItems.Where(item => item.TypeNumber != 0).ToList();
 
             if (theDataType.ObjCode == 0x08)
             {
                 // For arrays, the element count drops by the number of padding entries removed.
-                theDataType.Elements -= (UInt16)(theDataType.SubItems.Count - removeEntries.Count);
+                theDataType.Elements -= (UInt16)(theDataType.SubItems.Count - keptEntries.Count);
             }
 
-            theDataType.SubItems = removeEntries;
+            theDataType.SubItems = keptEntries;
         }
 
         public void MakeObjectAndDataTypeLists(UInt16 slave, UInt16[] objects)
@@ -546,18 +546,18 @@ namespace ESIGenerator
         private List<UInt16> getExcludedPdosList(Dictionary<UInt16, List<OdEntry>> pdoMapDict, KeyValuePair<UInt16, List<OdEntry>> currentPdoMappings)
         {
             List<UInt16> exPdoKeys = new List<UInt16>();
-            var allOtherTxPdos = from element in pdoMapDict
-                                 where element.Key != currentPdoMappings.Key
-                                 select element;
-            foreach (var txPdo in allOtherTxPdos)
+            var allOtherPdos = from element in pdoMapDict
+                               where element.Key != currentPdoMappings.Key
+                               select element;
+            foreach (var otherPdo in allOtherPdos)
             {
                 foreach (OdEntry pdoEntry1 in currentPdoMappings.Value)
                 {
-                    foreach (OdEntry pdoEntry2 in txPdo.Value)
+                    foreach (OdEntry pdoEntry2 in otherPdo.Value)
                     {
                         if (pdoEntry1.index == pdoEntry2.index && pdoEntry1.subIndex == pdoEntry2.subIndex)
                         {
-                            exPdoKeys.Add(txPdo.Key);
+                            exPdoKeys.Add(otherPdo.Key);
                         }
                     }
                 }
@@ -612,9 +612,8 @@ namespace ESIGenerator
             }
             #region getRxPDOs
             // Assigned PDOs, found in SM assignment 0x1C12 for Rx and 0x1C13 for Tx, are flagged
-            // as mandatory. The variable name says "excluded", but the list is used as
-            // "mandatory".
-            List<UInt16> excludedRxPdoIndexes = this.getSmPdoAssignList(slave, 0x1C12);
+            // as mandatory.
+            List<UInt16> assignedRxPdoIndexes = this.getSmPdoAssignList(slave, 0x1C12);
 
             Dictionary<UInt16, List<OdEntry>> rxPdoDictionary = new Dictionary<UInt16, List<OdEntry>>();
             // Every object from 0x1600 up to 0x17FF is treated as an RxPDO mapping. Indexes
@@ -628,7 +627,7 @@ namespace ESIGenerator
 
             foreach (KeyValuePair<UInt16, List<OdEntry>> rxPdoMappings in rxPdoDictionary)
             {
-                bool mandatory = excludedRxPdoIndexes.Contains(rxPdoMappings.Key);
+                bool mandatory = assignedRxPdoIndexes.Contains(rxPdoMappings.Key);
                 List<UInt16> exRxPdoList = this.getExcludedPdosList(rxPdoDictionary, rxPdoMappings);
 
                 pdoFlags = this.ETCC.GetEntryDescription(slave, rxPdoMappings.Key, 0).Access;
@@ -645,7 +644,7 @@ namespace ESIGenerator
                 currentIndex = objects[indexCount];
             }
 
-            List<UInt16> excludedTxPdoIndexes = this.getSmPdoAssignList(slave, 0x1C13);
+            List<UInt16> assignedTxPdoIndexes = this.getSmPdoAssignList(slave, 0x1C13);
             Dictionary<UInt16, List<OdEntry>> txPdoDictionary = new Dictionary<UInt16, List<OdEntry>>();
             while (currentIndex < 0x1C00)
             {
@@ -656,12 +655,12 @@ namespace ESIGenerator
 
             foreach (KeyValuePair<UInt16, List<OdEntry>> txPdoMappings in txPdoDictionary)
             {
-                bool mandatory = excludedTxPdoIndexes.Contains(txPdoMappings.Key);
-                List<UInt16> exRxPdoList = this.getExcludedPdosList(txPdoDictionary, txPdoMappings);
+                bool mandatory = assignedTxPdoIndexes.Contains(txPdoMappings.Key);
+                List<UInt16> exTxPdoList = this.getExcludedPdosList(txPdoDictionary, txPdoMappings);
 
                 pdoFlags = this.ETCC.GetEntryDescription(slave, txPdoMappings.Key, 0).Access;
                 pdoName = this.ETCC.GetObjectDescription(slave, txPdoMappings.Key).Name;
-                this.ESIDataFile.AddTxPdo(pdoFlags, txPdoMappings.Key, pdoName, mandatory, exRxPdoList.Distinct().ToList());
+                this.ESIDataFile.AddTxPdo(pdoFlags, txPdoMappings.Key, pdoName, mandatory, exTxPdoList.Distinct().ToList());
 
                 this.addPdoEntry(slave, txPdoMappings);
             }
@@ -857,17 +856,17 @@ namespace ESIGenerator
             {
                 tmp = this.ETCC.ReadEEPROM(this.Slave, (UInt16)(offset + i), 2).Data;
                 Array.Reverse(tmp);
-                for (int tempTmp = 0; tempTmp < 2; tempTmp++)
+                for (int byteIndex = 0; byteIndex < 2; byteIndex++)
                 {
-                    if (tmp[tempTmp] == 0x01)
+                    if (tmp[byteIndex] == 0x01)
                     {
                         this.ESIDataFile.addFmmu("Outputs");
                     }
-                    else if (tmp[tempTmp] == 0x02)
+                    else if (tmp[byteIndex] == 0x02)
                     {
                         this.ESIDataFile.addFmmu("Inputs");
                     }
-                    else if (tmp[tempTmp] == 0x03)
+                    else if (tmp[byteIndex] == 0x03)
                     {
                         this.ESIDataFile.addFmmu("MBoxState");
                     }

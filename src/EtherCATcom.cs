@@ -960,10 +960,10 @@ namespace ESIGenerator
             char[] splitter = new char[] { '\n' };
             int SplitterPos;
             string temps;
-            foreach (ICaptureDevice HEJ in CaptureDeviceList.Instance)
+            foreach (ICaptureDevice device in CaptureDeviceList.Instance)
             {
                 
-                temps = HEJ.ToString();
+                temps = device.ToString();
                 if (temps.IndexOf("FriendlyName: ") != -1)
                 {
                     SplitterPos = temps.IndexOf("FriendlyName: ") + "FriendlyName: ".Length;
