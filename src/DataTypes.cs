@@ -128,7 +128,6 @@ namespace ESIGenerator
         /// </summary>
         public string getBaseDataTypeName(ushort inType)
         {
-            string Name = "";
             for (int i = 0; i < BaseDataTypeList.Count; i++)
             {
                 if(BaseDataTypeList[i].Type == inType)
@@ -136,7 +135,7 @@ namespace ESIGenerator
                     return BaseDataTypeList[i].Name;
                 }
             }
-            return Name;
+            return "";
         }
 
         public void AddCustomDataType(DataType inDT)

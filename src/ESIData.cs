@@ -64,7 +64,7 @@ namespace ESIGenerator
             root.Add(new XAttribute(myNamespace + "noNamespaceSchemaLocation", "EtherCATInfo.xsd"));
 
             // Static tags
-            string tempstr = getElemValue("Id", new string[] {"Vendor"});
+            getElemValue("Id", new string[] {"Vendor"});
             this.setElemValue("Name", new string[]{"Vendor"}, "VendorName");
 
 
@@ -1095,7 +1095,7 @@ namespace ESIGenerator
             }
             current = current.Element(element);
 
-            return current.Value; ;
+            return current.Value;
         }
         // Gets most recently updated element of the same type with the same
         // value

@@ -700,7 +700,7 @@ namespace ESIGenerator
                     // Each OD-list reply carries a 16-bit length at bytes 0..1; the first 8 bytes
                     // of that length are header, and the rest is 2-byte indexes. For example, a
                     // length of 0x0048 (72) gives (72 - 8) / 2 = 32 indexes.
-                    innerIndex = (UInt16)(((UInt16)(ro.Data[1] * 256 + ro.Data[0]) - 8) / 2);
+                    innerIndex = (UInt16)((ro.Data[1] * 256 + ro.Data[0] - 8) / 2);
 
                     if (indexStart == 0)
                     {
@@ -731,7 +731,7 @@ namespace ESIGenerator
                     // when it reaches zero. The high byte is scaled by 16 here, not 256, so a
                     // nonzero count whose low byte is zero reads as zero only when the high byte
                     // is also zero.
-                    if ((UInt16)(ro.Data[11] * 16 + ro.Data[10]) == 0)
+                    if (ro.Data[11] * 16 + ro.Data[10] == 0)
                         break;
                     ro = this.ETCC.ReceiveMailbox(slave, MbxType.COE);
                 }
@@ -748,8 +748,7 @@ namespace ESIGenerator
         {
             UInt16 category, offset = 0x40;
             byte[] returnValues = new byte[3];
-            byte[] tmp = new byte[2];
-            tmp = this.ETCC.ReadEEPROM(slave, offset, 2).Data;
+            byte[] tmp = this.ETCC.ReadEEPROM(slave, offset, 2).Data;
             Array.Reverse(tmp);
             category = BitConverter.ToUInt16(tmp, 0);
             // The loop walks the EEPROM category list starting at word 0x40. Each category header

@@ -485,8 +485,7 @@ namespace ESIGenerator
         /// </summary>
         public ResultObject ReceiveMailbox(ushort slave, MbxType RequestedMbxType)
         {
-            ResultObject result = new ResultObject();
-            result.Wc = 0;
+            ResultObject result;
             MbxType mbxType;
             for (int i = 0; i < 1000; i++)
             {
@@ -629,7 +628,7 @@ namespace ESIGenerator
         DatagramLength = Math.Max(minSize, initLength);
         Data = new byte[DatagramLength];
 
-        if ((cmd == 0x02))
+        if (cmd == 0x02)
         {
           Array.Reverse(initData);
           Array.Copy(initData, 0, Data, 0, initLength);
@@ -796,10 +795,8 @@ namespace ESIGenerator
         public byte[] GetFrame()
         {
             byte[] result = new byte[Length];
-            byte[] opCode = new byte[1];
-            opCode = BitConverter.GetBytes(OpCode);
+            byte[] opCode = BitConverter.GetBytes(OpCode);
             byte[] Reserved1 = new byte[3];
-            byte[] Reserved2 = new byte[2];
             byte[] ListTypeArray = BitConverter.GetBytes(ListType);
             byte[] SubIndexArray = new byte[2];
             if (Length == 8)
@@ -846,17 +843,11 @@ namespace ESIGenerator
 
 
         byte[] result = new byte[Length];
-        byte[] opCode = new byte[1];
-
-        ushort opcoder = 0x0040;
-        opCode = BitConverter.GetBytes(opcoder);
-
 
         byte[] IndexArray = BitConverter.GetBytes(Index);
-        byte[] SubIndexArray = new byte[1];
-        SubIndexArray = BitConverter.GetBytes(SubIndex);
+        byte[] SubIndexArray = BitConverter.GetBytes(SubIndex);
 
-        result[0] = opCode[0];
+        result[0] = 0x40;
         Array.Copy(IndexArray, 0, result, 1, 2);
         result[3] = SubIndexArray[0];
 
@@ -922,13 +913,9 @@ namespace ESIGenerator
             
             byte[] coeFrame = CoEHF.GetFrame();
             UInt16 Length = (UInt16)coeFrame.Length;
-            byte[] LengthArray = new byte[2];
-                   LengthArray = BitConverter.GetBytes(Length);
-                   byte[] AddressArray = new byte[2];
-                   AddressArray = BitConverter.GetBytes(Address);
-                   byte[] PriorityArray = new byte[1];
-                   PriorityArray = BitConverter.GetBytes(Priority);
-                   byte[] SeperateArray = new byte[1];
+            byte[] LengthArray = BitConverter.GetBytes(Length);
+                   byte[] AddressArray = BitConverter.GetBytes(Address);
+                   byte[] PriorityArray = BitConverter.GetBytes(Priority);
                    byte[] TypeArray = BitConverter.GetBytes((UInt16)(Type + Cnt*0x10));
                    byte[] retArray = new byte[Length+7];
                    Array.Copy(LengthArray, 0, retArray, 0, 2);
