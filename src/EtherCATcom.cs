@@ -62,7 +62,7 @@ namespace ESIGenerator
         public void InitSlave(ushort slave)
         {
             ushort SM_TYP_EEPROM_Adress = 0x0040;
-            if (!TransitSlaveState(slave,0x01))             // Reset slave
+            if (!TransitSlaveState(slave, (byte)SlaveState.INIT))             // Reset slave
             {
                 throw new Exception("ERROR, Could not Reset Slave");
             }
@@ -382,7 +382,7 @@ namespace ESIGenerator
         {
             SDOFrames tempSdoFrame = new SDOUploadFrame(0, index, subIndex);
             CoEHeaderFrame tempCoEFrame = new CoEHeaderFrame(0x2, tempSdoFrame);
-            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, 0x3, get_counter(), tempCoEFrame);
+            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, (ushort)MbxType.COE, get_counter(), tempCoEFrame);
             SendMailbox(slave, MbxFrame);
             ResultObject MBResp = ReceiveMailbox(slave, MbxType.COE);
             // The mailbox length field is little-endian in bytes 0-1 and counts the bytes after
@@ -425,7 +425,7 @@ namespace ESIGenerator
             //CoE header
             CoEHeaderFrame CoeFrame = new CoEHeaderFrame(0x08, Frame);
             //Mailbox header
-            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, 0x3, get_counter(), CoeFrame);
+            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, (ushort)MbxType.COE, get_counter(), CoeFrame);
             SendMailbox(slave, MbxFrame);
             return ReceiveMailbox(slave, MbxType.COE);
         }
@@ -437,7 +437,7 @@ namespace ESIGenerator
             //CoE header
             CoEHeaderFrame CoeFrame = new CoEHeaderFrame(0x08, Frame);
             //Mailbox header
-            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, 0x3, get_counter(), CoeFrame);
+            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, (ushort)MbxType.COE, get_counter(), CoeFrame);
             SendMailbox(slave, MbxFrame);
             return new ObjectDescription(ReceiveMailbox(slave, MbxType.COE).Data);
         }
@@ -448,7 +448,7 @@ namespace ESIGenerator
             //CoE header
             CoEHeaderFrame CoeFrame = new CoEHeaderFrame(0x08, Frame);
             //Mailbox header
-            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, 0x3, get_counter(), CoeFrame);
+            MBHeaderFrame MbxFrame = new MBHeaderFrame(slave, (ushort)MbxType.COE, get_counter(), CoeFrame);
             SendMailbox(slave, MbxFrame);
             return new SubObjectDescription(ReceiveMailbox(slave, MbxType.COE).Data);
         }
