@@ -272,7 +272,7 @@ namespace ESIGenerator
                                              subRoot 
                                              );
 
-            // Flags are left off when ObjCode is 8 or 9, yet lines 285 to 302 still fill the flags
+            // Flags are left off when ObjCode is 8 or 9, yet the code below still fills the flags
             // element. It is simply never attached to the object.
             if ((inObj.ObjCode != 8) && (inObj.ObjCode != 9))
             {
