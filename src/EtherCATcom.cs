@@ -979,9 +979,9 @@ namespace ESIGenerator
             // With a 2 ms read timeout, GetNextPacket returns soon when the line is quiet. This is
             // what ends the receive loop in sendReceiveEctFrame.
             int readTimeoutMilliseconds = 2;
-            ILiveDevice rD = NetworkDevices[index];
-            rD.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
-            return rD;
+            ILiveDevice device = NetworkDevices[index];
+            device.Open(DeviceModes.Promiscuous, readTimeoutMilliseconds);
+            return device;
         }
 
     }
